@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 
 namespace ShopSRM
@@ -43,7 +44,17 @@ namespace ShopSRM
             // before the main form.
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new SrmMainForm());
+            Application.Run(CreateMainForm());
+        }
+
+        /// <summary>
+        /// Mono loads a class's field types when it compiles the method that creates it, so the form,
+        /// whose fields are WebView2 types, is created outside Main, after the resolver is registered.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static Form CreateMainForm()
+        {
+            return new SrmMainForm();
         }
 
         /// <summary>

@@ -99,13 +99,15 @@ namespace Microsoft.Web.WebView2.Core
                 new { color = new { r = color.R, g = color.G, b = color.B, a = color.A / 255.0 } }, sessionId);
         }
 
-        /// <summary>Places the browser's window over the control, or minimizes it while the control is hidden.</summary>
+        /// <summary>Places the browser's window over the control, or off the screen while the control is hidden.</summary>
         internal void SetBounds(Rectangle screenBounds, bool visible)
         {
-            object bounds = visible
-                ? (object)new { left = screenBounds.X, top = screenBounds.Y, width = screenBounds.Width, height = screenBounds.Height, windowState = "normal" }
-                : new { windowState = "minimized" };
-            _ = devTools.SendAsync("Browser.setWindowBounds", new { windowId, bounds });
+            if (!visible) screenBounds.Location = new Point(-screenBounds.Width - 20000, -screenBounds.Height - 20000);
+            _ = devTools.SendAsync("Browser.setWindowBounds", new
+            {
+                windowId,
+                bounds = new { left = screenBounds.X, top = screenBounds.Y, width = screenBounds.Width, height = screenBounds.Height }
+            });
         }
 
         internal void Close()

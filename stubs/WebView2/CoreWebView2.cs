@@ -63,6 +63,7 @@ namespace Microsoft.Web.WebView2.Core
             browser.EnableRaisingEvents = true;
             browser.Exited += delegate { if (!core.closing && !host.IsDisposed) host.BeginInvoke(new Action(core.OnBrowserExited)); };
             await devTools.SendAsync("Page.enable", null, sessionId);
+            await devTools.SendAsync("Runtime.enable", null, sessionId);
             await devTools.SendAsync("Runtime.addBinding", new { name = Binding }, sessionId);
             await core.AddScriptToExecuteOnDocumentCreatedAsync("window.chrome=window.chrome||{};window.chrome.webview={postMessage:function(m){" + Binding + "(JSON.stringify(m));}};");
             await devTools.SendAsync("Browser.setDownloadBehavior", new { behavior = "allowAndName", downloadPath = downloadTempFolder, eventsEnabled = true });

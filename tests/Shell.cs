@@ -46,12 +46,9 @@ namespace ShopSRM.Tests
         {
             if (!Environment.GetFolderPath(Environment.SpecialFolder.Personal).StartsWith(Path.GetTempPath()))
                 throw new InvalidOperationException("Run the tests with a throwaway HOME, as the README says.");
-            Form = (SrmMainForm)UiThread.Value.Invoke(new Func<SrmMainForm>(() =>
-            {
-                var form = new SrmMainForm();
-                form.Show();
-                return form;
-            }));
+            Form = (SrmMainForm)UiThread.Value.Invoke(new Func<SrmMainForm>(() => new SrmMainForm()));
+            // Not waited for: Mono pumps messages while showing, so a dialog of the startup may open inside Show.
+            UiThread.Value.BeginInvoke(new Action(Form.Show));
         }
 
         public WebView2 WebView

@@ -24,12 +24,12 @@ namespace Microsoft.Web.WebView2.Core
             this.userDataFolder = userDataFolder;
         }
 
-        public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null, string userDataFolder = null,
+        /// <summary>Completes later, never within the call, as the SDK's does.</summary>
+        public static async Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null, string userDataFolder = null,
             CoreWebView2EnvironmentOptions options = null)
         {
-            string browser = FindBrowser(browserExecutableFolder);
-            string folder = userDataFolder ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WebView2Profile");
-            return Task.FromResult(new CoreWebView2Environment(browser, folder));
+            string browser = await Task.Run(() => FindBrowser(browserExecutableFolder));
+            return new CoreWebView2Environment(browser, userDataFolder ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WebView2Profile"));
         }
 
         public static string GetAvailableBrowserVersionString(string browserExecutableFolder = null)

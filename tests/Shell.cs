@@ -75,8 +75,12 @@ namespace ShopSRM.Tests
         /// <summary>Waits until the page's interface is open and the shell's startup check has run.</summary>
         public void WaitForPage()
         {
-            WaitUntil(() => Script("document.getElementById('appRoot') ? document.body.classList.contains('windows-shell') : false")== "true",
-                "the page never loaded");
+            WaitUntil(() =>
+            {
+                // While a retry replaces a dead browser, the old one answers with an error.
+                try { return Script("document.getElementById('appRoot') ? document.body.classList.contains('windows-shell') : false") == "true"; }
+                catch (Exception) { return false; }
+            }, "the page never loaded");
             Thread.Sleep(1500);
         }
 

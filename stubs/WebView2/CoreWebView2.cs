@@ -67,6 +67,8 @@ namespace Microsoft.Web.WebView2.Core
             await devTools.SendAsync("Runtime.addBinding", new { name = Binding }, sessionId);
             await core.AddScriptToExecuteOnDocumentCreatedAsync("window.chrome=window.chrome||{};window.chrome.webview={postMessage:function(m){" + Binding + "(JSON.stringify(m));}};");
             await devTools.SendAsync("Browser.setDownloadBehavior", new { behavior = "allowAndName", downloadPath = downloadTempFolder, eventsEnabled = true });
+            // The start page's own load event must not be taken for the first Navigate's.
+            while (await core.ExecuteScriptAsync("document.readyState") != "\"complete\"") await Task.Delay(50);
             return core;
         }
 

@@ -78,13 +78,14 @@ namespace Microsoft.Web.WebView2.Core
             browser.BeginErrorReadLine();
             try
             {
-                for (int waited = 0; !File.Exists(portFile) || new FileInfo(portFile).Length == 0; waited += 50)
+                // The file holds the port, then the browser's WebSocket path, once both are written.
+                string[] port = new string[0];
+                for (int waited = 0; port.Length < 2; waited += 50)
                 {
                     if (browser.HasExited || waited > 30000) throw new InvalidOperationException("The browser process did not start.");
                     await Task.Delay(50);
+                    if (File.Exists(portFile)) port = File.ReadAllLines(portFile);
                 }
-                await Task.Delay(50);
-                string[] port = File.ReadAllLines(portFile);
                 return await CoreWebView2.AttachAsync(browser, new Uri("ws://127.0.0.1:" + port[0] + port[1]), host, userDataFolder);
             }
             catch

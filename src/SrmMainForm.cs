@@ -324,6 +324,8 @@ namespace ShopSRM
 
             try
             {
+                // A retry after a startup error reuses the browser that is already up and its handlers.
+                if (webView.CoreWebView2 != null) { webView.CoreWebView2.Navigate(new Uri(htmlPath).AbsoluteUri); return; }
                 CoreWebView2Environment environment = await CoreWebView2Environment.CreateAsync(null, userDataDir, null);
                 await webView.EnsureCoreWebView2Async(environment);
                 initialized = true;
@@ -464,6 +466,7 @@ namespace ShopSRM
                     startupErrorPanel = null;
                 }
                 webView.Visible = true;
+                webView.BringToFront(); // docked again below the title bar, which the panel brought to the front
                 await LoadInterfaceAsync();
             };
             actions.Controls.Add(retry);

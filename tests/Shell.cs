@@ -69,7 +69,10 @@ namespace ShopSRM.Tests
         public string Script(string javaScript)
         {
             WaitUntil(() => OnUi(() => WebView.CoreWebView2 != null), "the browser never started");
-            return OnUi(() => WebView.CoreWebView2.ExecuteScriptAsync(javaScript)).Result;
+            Task<string> result = OnUi(() => WebView.CoreWebView2.ExecuteScriptAsync(javaScript));
+            // A crashed page never answers.
+            if (!result.Wait(10000)) throw new TimeoutException("the page did not answer");
+            return result.Result;
         }
 
         /// <summary>Waits until the page's interface is open and the shell's startup check has run.</summary>
@@ -113,10 +116,10 @@ namespace ShopSRM.Tests
             }
         }
 
-        /// <summary>Ends the browser processes that use the given profile folder, as a crash would.</summary>
-        public static void KillBrowser(string profile)
+        /// <summary>Ends the browser processes whose command line matches the pattern, as a crash would.</summary>
+        public static void KillBrowser(string pattern)
         {
-            Process.Start("pkill", "-KILL -f \"user-data-dir=" + profile + "\"").WaitForExit();
+            Process.Start("pkill", "-KILL -f \"" + pattern + "\"").WaitForExit();
         }
 
         public void Dispose()

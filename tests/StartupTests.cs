@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Net;
 using System.Threading;
@@ -24,13 +25,16 @@ namespace ShopSRM.Tests
             }
         }
 
-        [Fact]
-        public void ABrowserCrashShowsTheErrorPanelAndRetryLoadsThePageAgain()
+        [Theory]
+        [InlineData("")]
+        [InlineData("type=renderer.*")] // the browser lives on, so a retry must reuse it
+        public void ABrowserCrashShowsTheErrorPanelAndRetryLoadsThePageAgain(string process)
         {
             using (var shell = new Shell())
             {
                 shell.WaitForPage();
-                Shell.KillBrowser(Path.Combine(Shell.InstallDir, "WebView2Profile"));
+                Rectangle bounds = shell.OnUi(() => shell.WebView.Bounds);
+                Shell.KillBrowser(process + "user-data-dir=" + Path.Combine(Shell.InstallDir, "WebView2Profile"));
                 Shell.WaitUntil(() => shell.FindButton("Повторить загрузку") != null, "no error panel after the crash");
                 Assert.False(shell.OnUi(() => shell.WebView.Visible));
 
@@ -38,6 +42,7 @@ namespace ShopSRM.Tests
                 shell.WaitForPage();
                 Assert.Null(shell.FindButton("Повторить загрузку"));
                 Assert.True(shell.OnUi(() => shell.WebView.Visible));
+                Assert.Equal(bounds, shell.OnUi(() => shell.WebView.Bounds)); // still below the title bar
             }
         }
 
@@ -67,7 +72,7 @@ namespace ShopSRM.Tests
                 finally
                 {
                     program.Kill();
-                    Shell.KillBrowser(profile);
+                    Shell.KillBrowser("user-data-dir=" + profile);
                 }
             }
         }

@@ -63,6 +63,7 @@ namespace Microsoft.Web.WebView2.Core
             browser.EnableRaisingEvents = true;
             browser.Exited += delegate { if (!core.closing && !host.IsDisposed) host.BeginInvoke(new Action(core.OnBrowserExited)); };
             await devTools.SendAsync("Page.enable", null, sessionId);
+            await devTools.SendAsync("Inspector.enable", null, sessionId);
             await devTools.SendAsync("Runtime.enable", null, sessionId);
             await devTools.SendAsync("Runtime.addBinding", new { name = Binding }, sessionId);
             await core.AddScriptToExecuteOnDocumentCreatedAsync("window.chrome=window.chrome||{};window.chrome.webview={postMessage:function(m){" + Binding + "(JSON.stringify(m));}};");
@@ -148,6 +149,8 @@ namespace Microsoft.Web.WebView2.Core
                 navigationPending = false;
                 NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = true });
             }
+            else if (method == "Inspector.targetCrashed")
+                ProcessFailed?.Invoke(this, new CoreWebView2ProcessFailedEventArgs { ProcessFailedKind = CoreWebView2ProcessFailedKind.RenderProcessExited });
             else if (method == "Browser.downloadWillBegin")
             {
                 var e = new CoreWebView2DownloadStartingEventArgs { ResultFilePath = Path.Combine(Profile.DefaultDownloadFolderPath, Path.GetFileName((string)args["suggestedFilename"])) };
@@ -207,6 +210,7 @@ namespace Microsoft.Web.WebView2.Core
     public enum CoreWebView2ProcessFailedKind
     {
         BrowserProcessExited = 0,
+        RenderProcessExited = 1,
     }
 
     public class CoreWebView2ProcessFailedEventArgs : EventArgs

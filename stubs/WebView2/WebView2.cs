@@ -13,13 +13,19 @@ namespace Microsoft.Web.WebView2.WinForms
         private readonly Timer follow = new Timer { Interval = 100 };
         private Rectangle placedBounds;
         private bool placedVisible;
+        private CoreWebView2Environment initializedEnvironment;
+        private CoreWebView2 core;
 
         public WebView2()
         {
             follow.Tick += delegate { FollowControl(); };
         }
 
-        public CoreWebView2 CoreWebView2 { get; private set; }
+        /// <summary>Null until the browser has started, and again once its process has died.</summary>
+        public CoreWebView2 CoreWebView2
+        {
+            get { return core != null && core.IsBrowserRunning ? core : null; }
+        }
 
         public Color DefaultBackgroundColor
         {
@@ -27,17 +33,26 @@ namespace Microsoft.Web.WebView2.WinForms
             set { BackColor = value; CoreWebView2?.SetBackgroundColor(value); }
         }
 
-        /// <summary>Starts the browser once; after the browser process has died it starts a new one.</summary>
+        /// <summary>
+        /// Starts the browser once, and refuses another environment after that, as the SDK does; after the
+        /// browser process has died it starts a new one.
+        /// </summary>
         public async Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null)
         {
-            if (CoreWebView2 != null && CoreWebView2.IsBrowserRunning) return;
-            CoreWebView2?.Close();
-            CoreWebView2 = null;
+            if (CoreWebView2 != null)
+            {
+                if (environment != null && environment != initializedEnvironment)
+                    throw new ArgumentException("The control is already initialized with another environment.", nameof(environment));
+                return;
+            }
+            core?.Close();
+            core = null;
             if (environment == null) environment = await CoreWebView2Environment.CreateAsync();
+            initializedEnvironment = environment;
             placedBounds = ScreenBounds();
             placedVisible = true;
-            CoreWebView2 = await environment.StartBrowserAsync(this, placedBounds);
-            CoreWebView2.SetBackgroundColor(BackColor);
+            core = await environment.StartBrowserAsync(this, placedBounds);
+            core.SetBackgroundColor(BackColor);
             follow.Start();
         }
 
@@ -62,7 +77,7 @@ namespace Microsoft.Web.WebView2.WinForms
             if (disposing)
             {
                 follow.Dispose();
-                CoreWebView2?.Close();
+                core?.Close();
             }
             base.Dispose(disposing);
         }

@@ -116,10 +116,13 @@ namespace ShopSRM.Tests
             }
         }
 
-        /// <summary>Ends the browser processes whose command line matches the pattern, as a crash would.</summary>
-        public static void KillBrowser(string pattern)
+        /// <summary>
+        /// Ends the browser processes that use the given profile folder, as a crash would; a process pattern
+        /// such as "type=renderer.*" narrows it to those.
+        /// </summary>
+        public static void KillBrowser(string profile, string process = "")
         {
-            Process.Start("pkill", "-KILL -f \"" + pattern + "\"").WaitForExit();
+            Process.Start("pkill", "-KILL -f \"" + process + "user-data-dir=" + profile + "\"").WaitForExit();
         }
 
         public void Dispose()

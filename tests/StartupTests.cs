@@ -34,7 +34,7 @@ namespace ShopSRM.Tests
             {
                 shell.WaitForPage();
                 Rectangle bounds = shell.OnUi(() => shell.WebView.Bounds);
-                Shell.KillBrowser(process + "user-data-dir=" + Path.Combine(Shell.InstallDir, "WebView2Profile"));
+                Shell.KillBrowser(Path.Combine(Shell.InstallDir, "WebView2Profile"), process);
                 Shell.WaitUntil(() => shell.FindButton("Повторить загрузку") != null, "no error panel after the crash");
                 Assert.False(shell.OnUi(() => shell.WebView.Visible));
 
@@ -72,7 +72,7 @@ namespace ShopSRM.Tests
                 finally
                 {
                     program.Kill();
-                    Shell.KillBrowser("user-data-dir=" + profile);
+                    Shell.KillBrowser(profile);
                 }
             }
         }

@@ -68,7 +68,7 @@ namespace ShopSRM
             FlowLayoutPanel rightActions = new FlowLayoutPanel(); rightActions.Dock=DockStyle.Right; rightActions.Width=184; rightActions.Margin=Padding.Empty; rightActions.Padding=Padding.Empty; rightActions.FlowDirection=FlowDirection.LeftToRight; rightActions.BackColor=Color.Transparent; bar.Controls.Add(rightActions);
             Button min = ChromeButton("−"); min.Click += delegate { WindowState = FormWindowState.Minimized; }; rightActions.Controls.Add(min);
             maximizeButton=ChromeButton("□");
-            Button dbRestore = ChromeButton("DL"); dbRestore.Font=new Font("Segoe UI",9F,FontStyle.Bold); dbRestore.Click += async delegate { await ShowDownloadsAsync(); }; rightActions.Controls.Add(dbRestore);
+            Button downloads = ChromeButton("DL"); downloads.Font=new Font("Segoe UI",9F,FontStyle.Bold); downloads.Click += async delegate { await ShowDownloadsAsync(); }; rightActions.Controls.Add(downloads);
             maximizeButton.Click += delegate { ToggleMaximize(); }; rightActions.Controls.Add(maximizeButton);
             Button close = ChromeButton("×"); close.Click += async delegate { await RequestCloseAsync(); }; rightActions.Controls.Add(close);
             return bar;
@@ -144,7 +144,7 @@ namespace ShopSRM
                 {
                     ProcessStartInfo psi=new ProcessStartInfo(path); psi.UseShellExecute=true; psi.Verb="print"; psi.CreateNoWindow=true; Process.Start(psi); return;
                 }
-                ProcessStartInfo star = new ProcessStartInfo(path); star.UseShellExecute = true; Process.Start(star);
+                ProcessStartInfo startInfo = new ProcessStartInfo(path); startInfo.UseShellExecute = true; Process.Start(startInfo);
             }
             catch (Exception ex)
             {

@@ -393,8 +393,7 @@ namespace ShopSRM
                 await Task.Delay(900);
                 string script = "(function(){var root=document.getElementById('appRoot');var login=document.getElementById('loginScreen');var text=((root&&root.innerText)||(login&&login.innerText)||document.body.innerText||'').trim();var errors=(window.__shopSrmStartupErrors||[]).slice(0,5).join('\\n');return JSON.stringify({hasRoot:!!root,textLength:text.length,text:text.slice(0,120),errors:errors});})()";
                 string raw = await webView.CoreWebView2.ExecuteScriptAsync(script);
-                string json = raw;
-                StartupCheck result = StartupCheck.FromJson(json);
+                StartupCheck result = StartupCheck.FromJson(raw);
                 if (!result.HasRoot || result.TextLength < 8)
                 {
                     string details = string.IsNullOrWhiteSpace(result.Errors)

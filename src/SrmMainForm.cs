@@ -172,10 +172,10 @@ namespace ShopSRM
                     return;
                 }
                 string version = JsonStringValue(json, "version");
-                string notes = JsonStringValue(json, "release_type");
+                string releaseType = JsonStringValue(json, "release_type");
                 string label = string.IsNullOrWhiteSpace(version) ? "обновление Kassa SRM" : "Kassa SRM " + version;
                 string text = "Скачать и открыть " + label + "?\n\nУстановку нужно будет подтвердить вручную. Если открыта смена, сначала закройте её.";
-                if (!string.IsNullOrWhiteSpace(notes)) text += "\n\nТип: " + notes;
+                if (!string.IsNullOrWhiteSpace(releaseType)) text += "\n\nТип: " + releaseType;
                 DialogResult res = MessageBox.Show(this, text, "Обновление Kassa SRM", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
                 if (res != DialogResult.Yes) return;
                 ProcessStartInfo psi = new ProcessStartInfo(updateUri.AbsoluteUri); psi.UseShellExecute = true; Process.Start(psi);
